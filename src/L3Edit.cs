@@ -517,6 +517,7 @@ namespace L3Edit
 			paintTmpTile();
 			chkFlipX.Checked=!((tmp&0x4000)==0);
 			chkFlipY.Checked=!((tmp&0x8000)==0);
+			chkPriority.Checked=!((tmp&0x2000)==0);
 			comboPalette.SelectedIndex=((tmp>>10)&0x7);
 			txtGFX.Text=Convert.ToString(tmp&0x1FF,16).ToUpper();
 		}
