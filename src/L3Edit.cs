@@ -606,8 +606,8 @@ namespace L3Edit
 
 		private void mOpen_Click(object sender, System.EventArgs e)
 		{
-			if(!closeFile())return;
 			if(openSMC.ShowDialog()==DialogResult.OK){
+				if(!closeFile())return;
 				fn=openSMC.FileName;
 				try{
 					if(!LM.LunarDLL.LunarOpenFile(fn,0))throw new FileNotFoundException("FileNotFound",fn);

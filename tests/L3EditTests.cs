@@ -165,6 +165,12 @@ namespace L3Edit.Tests
 			Assert.Equal(new byte[]{0x01,0x40,0xFC,0x38},new ArraySegment<byte>(rom,0x88208+4+163*2,4));
 			Assert.Equal(0xFF,rom[0x88208+1732]);
 
+			// 開き直しを取り消しても開いているファイルへ保存します
+			Timer cancel=new Timer{Interval=100};
+			cancel.Tick+=(s,e)=>{foreach(Form f in new System.Collections.ArrayList(Application.OpenForms))f.Close();};
+			cancel.Start();
+			call("mOpen_Click",null,EventArgs.Empty);
+			cancel.Dispose();
 			click(MouseButtons.Left,32,80);
 			call("mSave_Click",null,EventArgs.Empty);
 			byte[] rom2=File.ReadAllBytes(path);
