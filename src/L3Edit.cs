@@ -392,10 +392,10 @@ namespace L3Edit
 		}
 		
 		private void loadL3GFX(){
-			loadGFX(gfx,0                        ,(uint)40,2);
-			loadGFX(gfx,0x2000                   ,(uint)41,2);
-			loadGFX(gfx,0x2000+0x2000            ,(uint)42,2);
-			loadGFX(gfx,0x2000+0x2000+0x2000     ,(uint)43,2);
+			loadGFX(gfx,0                        ,40,2);
+			loadGFX(gfx,0x2000                   ,41,2);
+			loadGFX(gfx,0x2000+0x2000            ,42,2);
+			loadGFX(gfx,0x2000+0x2000+0x2000     ,43,2);
 		}
 		
 		private Color SNESColor(uint col){
@@ -462,13 +462,13 @@ namespace L3Edit
 				if((t&0x80)!=0)break;
 				t<<=8;
 				t+=LMReadByte();
-				byte f1=(byte)LMReadByte();
+				byte f1=LMReadByte();
 				int n=(f1*0x100+LMReadByte())&0x3FFF;
 				++n;
 				uint inc=0x20;
 				if((f1&0x80)==0)inc=1;
 				if((f1&0x40)!=0){
-					ushort c=(ushort)LMReadByte();
+					ushort c=LMReadByte();
 					c+=(ushort)(LMReadByte()*0x100);
 					for(int i=0;i<n;++i){
 						VRAMwrite(t,c);
@@ -480,7 +480,7 @@ namespace L3Edit
 					ushort c=0;
 					for(int i=0;i<n;++i){
 						if(l){
-							c=(ushort)LMReadByte();
+							c=LMReadByte();
 						}
 						else{
 							c|=(ushort)(LMReadByte()*0x100);
