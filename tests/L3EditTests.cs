@@ -7,7 +7,7 @@ using Xunit;
 
 namespace L3Edit.Tests
 {
-	// ../shared/JOBS.md の仕事ごとに、本物の L3Edit フォームを private メンバ経由で動かします。
+	// 利用者の操作ごとに、本物の L3Edit フォームを private メンバ経由で動かします。
 	public class L3EditTests : IDisposable
 	{
 		private const int White=0xFFFFFF,Red=0xFF0000,HalfRed=0x7B0000,HalfGreen=0x007B00,Blue=0x0000FF,Yellow=0xFFFF00,Cyan=0x00FFFF;
